@@ -167,6 +167,10 @@ namespace PayAtTableService.Classes.TcpServer
                 .Replace("å", "&#229;")
                 .Replace("ä", "&#228;")
                 .Replace("ö", "&#246;")
+                .Replace("Æ", "&#198;")
+                .Replace("Ø", "&#216;")
+                .Replace("æ", "&#230;")
+                .Replace("ø", "&#248;")
                 .Replace("€", "&#8364;")
                 .Replace("%", "&#37;");
         }
@@ -1454,7 +1458,7 @@ namespace PayAtTableService.Classes.TcpServer
 
         private static void SetCleanCashErrorForRecieptRequest(MessageFrame responseMessage)
         {
-            responseMessage.Message.SetErrorType(PayAtTableService.Models.Message.MessageErrorType.CleanCashError);
+            responseMessage.Message.SetErrorType(Models.Message.MessageErrorType.CleanCashError);
             responseMessage.Message.Status.Text = "CleanCash PROBLEM - kan inte hantera kvitto förfrågan";
         }
 
@@ -1951,7 +1955,7 @@ namespace PayAtTableService.Classes.TcpServer
             String s = new string(' ', rowsize);
             int col = rowsize / 3;
 
-            return s.Insert(col - sMoms.Length, sMoms).Insert((2 * col) - sNetto.Length, sNetto).Insert(rowsize - sValue.Length, sValue).Substring(0, rowsize);
+            return s.Insert(Math.Max(0, col - sMoms.Length), sMoms).Insert((2 * col) - sNetto.Length, sNetto).Insert(rowsize - sValue.Length, sValue).Substring(0, rowsize);
 
         }
 
