@@ -98,6 +98,22 @@ namespace PayAtTableService.Tests
         }
 
         [Fact]
+        public void TipGoesToTheTipDepartmentWhenTheSettingsNameOne()
+        {
+            using (var service = new RunningService(s => s.DepartmentPayMethodForTip = "Tips"))
+            {
+                service.SendCheck("Lock", 101);
+                service.Pay(101, 50000, "true", tip: 2400);
+
+                var tip = service.Kassa.Change<PCKassaAPI.PCKassaData, PCKassaAPI.Sales>(d => d.Sales.Single()).SalesDepartments.Last();
+                Assert.Equal("Tips", tip.Name);
+                Assert.Equal(24.00M, tip.NetSum);
+                var receipt = RunningService.Lines(service.Send("Receipt", "<Check ChkID=\"101\" />"));
+                Assert.Contains("  1 x 24.00        24.00", receipt);
+            }
+        }
+
+        [Fact]
         public void RequestsAboutACheckThatIsNotThereOrNotLockedAreRefused()
         {
             using (var service = new RunningService())
