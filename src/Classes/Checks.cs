@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -71,7 +72,7 @@ namespace PayAtTableService.Classes
 
             return reciepts.Select(r => (Data)new Check
             {
-                Amount = System.Convert.ToInt32(r.TotSum * 100).ToString(),
+                Amount = Convert.ToInt32(r.TotSum * 100).ToString(),
                 Text = r.Name.Trim(),
                 TransactionType = r.TotSum < 0 ? "1" : "0",
                 ReceiptNro = r.LopNr.ToString(),
