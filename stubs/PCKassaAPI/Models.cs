@@ -167,12 +167,12 @@ namespace PCKassaAPI
 
         public decimal TotSum
         {
-            get { return Rows.Sum(r => (r.NetSum + r.VatSum) * r.Amount); }
+            get { return SumOf(Rows); }
         }
 
         public decimal TotVat
         {
-            get { return Rows.Sum(r => r.VatSum * r.Amount); }
+            get { return VatOf(Rows); }
         }
 
         public decimal DiscountAmount
@@ -185,23 +185,28 @@ namespace PCKassaAPI
             get { return TotSum + DiscountAmount; }
         }
 
-        public decimal Sum25 { get { return SumOfVat(25); } }
-        public decimal Sum12 { get { return SumOfVat(12); } }
-        public decimal Sum6 { get { return SumOfVat(6); } }
-        public decimal Sum0 { get { return SumOfVat(0); } }
-        public decimal Vat25 { get { return VatOfVat(25); } }
-        public decimal Vat12 { get { return VatOfVat(12); } }
-        public decimal Vat6 { get { return VatOfVat(6); } }
-        public decimal Vat0 { get { return VatOfVat(0); } }
+        public decimal Sum25 { get { return SumOf(RowsWithVat(25)); } }
+        public decimal Sum12 { get { return SumOf(RowsWithVat(12)); } }
+        public decimal Sum6 { get { return SumOf(RowsWithVat(6)); } }
+        public decimal Sum0 { get { return SumOf(RowsWithVat(0)); } }
+        public decimal Vat25 { get { return VatOf(RowsWithVat(25)); } }
+        public decimal Vat12 { get { return VatOf(RowsWithVat(12)); } }
+        public decimal Vat6 { get { return VatOf(RowsWithVat(6)); } }
+        public decimal Vat0 { get { return VatOf(RowsWithVat(0)); } }
 
-        private decimal SumOfVat(decimal vat)
+        private IEnumerable<ParkedRecieptRow> RowsWithVat(decimal vat)
         {
-            return Rows.Where(r => r.Vat == vat).Sum(r => (r.NetSum + r.VatSum) * r.Amount);
+            return Rows.Where(r => r.Vat == vat);
         }
 
-        private decimal VatOfVat(decimal vat)
+        private static decimal SumOf(IEnumerable<ParkedRecieptRow> rows)
         {
-            return Rows.Where(r => r.Vat == vat).Sum(r => r.VatSum * r.Amount);
+            return rows.Sum(r => (r.NetSum + r.VatSum) * r.Amount);
+        }
+
+        private static decimal VatOf(IEnumerable<ParkedRecieptRow> rows)
+        {
+            return rows.Sum(r => r.VatSum * r.Amount);
         }
     }
 

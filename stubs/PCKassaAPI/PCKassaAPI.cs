@@ -45,9 +45,18 @@ namespace PCKassaAPI
         }
 
         /// <summary>
-        /// Reads the file as T, hands it to change and writes it back, all behind one lock.
+        /// Reads PCKassa.xml as T, hands it to change and writes it back.
         /// </summary>
         public TResult Change<T, TResult>(Func<T, TResult> change) where T : PCKassaData, new()
+        {
+            return ChangeXmlFile(fileName, change);
+        }
+
+        /// <summary>
+        /// Reads an XML data file as T (a new T where there is none), hands it to change and
+        /// writes it back, all behind one lock. The other stand-ins keep their files with it too.
+        /// </summary>
+        public static TResult ChangeXmlFile<T, TResult>(string fileName, Func<T, TResult> change) where T : new()
         {
             lock (fileLock)
             {

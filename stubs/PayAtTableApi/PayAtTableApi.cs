@@ -23,7 +23,6 @@ namespace PayAtTableApi
 
     public class PayAtTableApi
     {
-        private static readonly object fileLock = new object();
         private readonly string catalog;
         private readonly string fileName;
 
@@ -35,14 +34,7 @@ namespace PayAtTableApi
 
         private T Change<T>(Func<PayAtTableData, T> change)
         {
-            lock (fileLock)
-            {
-                var serializer = new XmlSerializer(typeof(PayAtTableData));
-                var data = File.Exists(fileName) ? (PayAtTableData)serializer.Deserialize(new StringReader(File.ReadAllText(fileName))) : new PayAtTableData();
-                T result = change(data);
-                File.WriteAllText(fileName, ToXml(data));
-                return result;
-            }
+            return PCKassaAPI.PCKassaAPI.ChangeXmlFile(fileName, change);
         }
 
         private static string ToXml(object value)
