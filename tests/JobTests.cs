@@ -196,6 +196,33 @@ namespace PayAtTableService.Tests
         }
 
         [Fact]
+        public void BackupCommandIsAnsweredAsStarted()
+        {
+            using (var service = new RunningService())
+            {
+                var status = service.Send("CMDDoBackupOfDB").Element("Status");
+                Assert.Equal("101", Value(status, "Result"));
+                Assert.Equal("BACKUP STARTED", Value(status, "Text"));
+            }
+        }
+
+        [Fact]
+        public void RequestAndAnswerAreLoggedWithTheirXmlWhenLoggingIsOn()
+        {
+            File.Delete(LogHandler.FullPathToLog);
+            using (var service = new RunningService(s => s.LoggingEnabled = true))
+            {
+                service.Send("Checks", "<User SortOrder=\"CheckName\" />");
+            }
+
+            string log = File.ReadAllText(LogHandler.FullPathToLog);
+            Assert.Contains("REQUEST Checks\n", log);
+            Assert.Contains("SortOrder=\"CheckName\"", log);
+            Assert.Contains("RESPONSE Checks\n", log);
+            Assert.Contains("ChkID=\"102\"", log);
+        }
+
+        [Fact]
         public void RefresherBacksUpAndDeletesOldBackupsBeyondTheNewestThree()
         {
             string folder = AppDomain.CurrentDomain.BaseDirectory;
