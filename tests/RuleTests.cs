@@ -1,4 +1,7 @@
+using System;
 using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -94,6 +97,11 @@ namespace PayAtTableService.Tests
                 Assert.Equal("71", transaction.CardType);
                 Assert.Equal("A0000000031010", transaction.CardAID);
                 Assert.Equal(2, transaction.CustomerRecieptRow.Count);
+
+                string lines = string.Concat(Enumerable.Repeat("<ReceiptLine>A line of a long card receipt</ReceiptLine>", 250));
+                service.Send("Pay", "<Check ChkID=\"101\" Amount=\"1000\" Tip=\"0\" Surcharge=\"0\" IssuerID=\"71\" UnLock=\"false\" />" +
+                    "<CustomerReceipt>" + lines + "</CustomerReceipt>");
+                Assert.Equal(250, service.PayAtTable.GetParkedRecieptByCheckId(101).LastTransaction.CustomerRecieptRow.Count);
             }
         }
 
@@ -153,6 +161,19 @@ namespace PayAtTableService.Tests
                 Assert.Equal("1", Result(stranger));
                 Assert.Equal("Klarer ikke starte mobilbetaling. Ikke nok aktive lisenser", Value(stranger.Element("Status"), "Text"));
                 Assert.False(service.PayAtTable.TerminalsExists("T9"));
+
+                Exception unhandled = null;
+                UnhandledExceptionEventHandler record = (sender, e) => unhandled = (Exception)e.ExceptionObject;
+                AppDomain.CurrentDomain.UnhandledException += record;
+                using (var client = service.Connect())
+                {
+                    client.LingerState = new LingerOption(true, 0);
+                    var frame = RunningService.Frame(RunningService.Request("Checks", "<User />"));
+                    client.GetStream().Write(frame, 0, frame.Length);
+                }
+                Thread.Sleep(1500);
+                AppDomain.CurrentDomain.UnhandledException -= record;
+                Assert.Null(unhandled);
             }
         }
     }

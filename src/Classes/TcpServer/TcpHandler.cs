@@ -253,6 +253,18 @@ namespace PayAtTableService.Classes.TcpServer
                 return null;
             }
 
+            if (bytesRead < 24 + requestMessage.DataLength)
+            {
+                Array.Resize(ref buffer, Math.Max(buffer.Length, 24 + requestMessage.DataLength));
+                int read = 1;
+                while (read > 0 && bytesRead < 24 + requestMessage.DataLength)
+                {
+                    read = networkStream.Read(buffer, bytesRead, 24 + requestMessage.DataLength - bytesRead);
+                    bytesRead += read;
+                }
+                requestMessage = new MessageFrame(buffer, bytesRead);
+            }
+
             if (!requestMessage.CheckXMLCommand())
             {
                 string errorText = PayAtTableStrings.Error_InvalidFormatXML + " " + requestMessage.DataLength.ToString();
@@ -484,7 +496,14 @@ namespace PayAtTableService.Classes.TcpServer
             catch (Exception ex)
             {
                 LogHandler.LogError(ex);
-                SendErrorResponse(clientSocket.GetStream(), "**** Exception: " + ex.Message);
+                try
+                {
+                    SendErrorResponse(clientSocket.GetStream(), "**** Exception: " + ex.Message);
+                }
+                catch (Exception sendex)
+                {
+                    LogHandler.LogError(sendex);
+                }
             }
         }
 
