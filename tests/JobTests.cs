@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using PayAtTableService.Handlers;
@@ -81,6 +82,11 @@ namespace PayAtTableService.Tests
         {
             using (var service = new RunningService())
             {
+                service.Kassa.Change<PCKassaAPI.PCKassaData, bool>(d =>
+                {
+                    d.ParkedReciepts[0].ParkedRecieptDepartments.Add(new PCKassaAPI.ParkedRecieptDepartment { LopNr = 2, SnInlastKonfId = 3, Name = "Drikke" });
+                    return true;
+                });
                 service.SendCheck("Lock", 101);
 
                 var partly = service.Pay(101, 20000, "false");
@@ -97,6 +103,16 @@ namespace PayAtTableService.Tests
                 Assert.Equal(476.00M, sale.TotalSum);
                 Assert.Equal(new[] { "CARD", "CASH" }, sale.PaymentTypes.Select(p => p.Type));
                 Assert.Equal(1, service.PayAtTable.GetParkedRecieptByCheckId(101).RecieptNumber);
+
+                service.SendCheck("Lock", 102);
+                string file = Path.Combine(service.DataFolder, "PCKassa.xml");
+                File.WriteAllText(file, File.ReadAllText(file).Replace("<Transactions>", "<Transactions><SavedTransactions><RecieptNumber>x</RecieptNumber></SavedTransactions>"));
+                Assert.Equal("1", Value(service.Pay(102, 23400, "true"), "Closed"));
+                Assert.NotNull(service.Kassa.GetParkedReciept(102));
+                File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), @"<SavedTransactions>\s*<RecieptNumber>x</RecieptNumber>\s*</SavedTransactions>", ""));
+                service.SendCheck("UnLock", 102);
+                Assert.Null(service.Kassa.GetParkedReciept(102));
+                Assert.Equal(2, service.PayAtTable.GetParkedRecieptByCheckId(102).RecieptNumber);
             }
         }
 
@@ -141,6 +157,11 @@ namespace PayAtTableService.Tests
                 Assert.Contains("   35.60  142.40  178.00", receipt);
 
                 Assert.Equal("8", Value(service.SendCheck("Receipt", 101), "Result"));
+
+                service.Kassa.UnlockParkedReciept(103, -1);
+                service.SendBytes(RunningService.Frame(RunningService.Request("Lock", "<Check ChkID=\"103\" />").Replace("\"kari\"", "\"0\"")));
+                service.Pay(103, 8900, "true");
+                Assert.Contains("Signatur:", RunningService.Lines(service.Send("Receipt", "<Check ChkID=\"103\" />")));
             }
         }
 

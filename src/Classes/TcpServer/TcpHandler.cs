@@ -1153,6 +1153,7 @@ namespace PayAtTableService.Classes.TcpServer
 			    if (pcKassaServerApi.HasError)
 			    {
 			        Handlers.LogHandler.LogWarning("*** SaveTransactions *** " + pcKassaServerApi.LastErrorMessage);
+			        return;
 			    }
 			
                 ActNota.RecieptNumber = Sale.RecieptNumber;
@@ -1229,7 +1230,7 @@ namespace PayAtTableService.Classes.TcpServer
 
                             if (prev.SalesItem != null)
                             {
-                                if (prev.Id == line.Id && prev.SalesItem.Id == line.SalesItem.Id)
+                                if (prev.Id == line.Id && line.SalesItem != null && prev.SalesItem.Id == line.SalesItem.Id)
                                 {
                                     if (prev.Amount > 1)
                                     {
@@ -1381,7 +1382,7 @@ namespace PayAtTableService.Classes.TcpServer
                         });
                         if (transaction.CardAID.Length == 0 && rowtext.Contains("AID:"))
                         {
-                            transaction.CardAID = rowtext.Substring(4, rowtext.Length - 4).Trim();
+                            transaction.CardAID = rowtext.Substring(rowtext.IndexOf("AID:") + 4).Trim();
                         }
                     }
                     prevrow = rowtext.TrimEnd();
@@ -1496,7 +1497,7 @@ namespace PayAtTableService.Classes.TcpServer
 
             if (ActNota.IsClosed)
             {
-                AddRecieptRow(datanode, String.Format(PayAtTableStrings.Reciept_Signature, ActNota.UpdatesByUser.Signature));
+                AddRecieptRow(datanode, String.Format(PayAtTableStrings.Reciept_Signature, ActNota.UpdatesByUser == null ? "" : ActNota.UpdatesByUser.Signature));
                 AddRecieptRow(datanode, String.Format(PayAtTableStrings.Reciept_ReferenceAndPosNo, ActNota.RecieptNumber.ToString(), WorkStationId.ToString()));
             }
             else
