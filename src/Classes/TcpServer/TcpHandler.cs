@@ -253,13 +253,14 @@ namespace PayAtTableService.Classes.TcpServer
                 return null;
             }
 
-            if (bytesRead < 24 + requestMessage.DataLength)
+            int frameLength = 24 + requestMessage.DataLength;
+            if (bytesRead < frameLength)
             {
-                Array.Resize(ref buffer, Math.Max(buffer.Length, 24 + requestMessage.DataLength));
+                Array.Resize(ref buffer, Math.Max(buffer.Length, frameLength));
                 int read = 1;
-                while (read > 0 && bytesRead < 24 + requestMessage.DataLength)
+                while (read > 0 && bytesRead < frameLength)
                 {
-                    read = networkStream.Read(buffer, bytesRead, 24 + requestMessage.DataLength - bytesRead);
+                    read = networkStream.Read(buffer, bytesRead, frameLength - bytesRead);
                     bytesRead += read;
                 }
                 requestMessage = new MessageFrame(buffer, bytesRead);
