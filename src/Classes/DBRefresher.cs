@@ -197,8 +197,8 @@ namespace PayAtTableService.Classes
                     settings.PayAtTablePsw,
                     settings.KassaUser);
 
-                var noBetayParkedReciepts = payAtTableApi.GetAllOpenReciepts();
-                if (noBetayParkedReciepts == null || noBetayParkedReciepts.Any() == false)
+                var openReciepts = payAtTableApi.GetAllOpenReciepts();
+                if (openReciepts == null || openReciepts.Any() == false)
                 {
                     Handlers.LogHandler.LogStatus(string.Format("No Parked Reciepts In Process"));
                 }
@@ -208,7 +208,7 @@ namespace PayAtTableService.Classes
                     string sTxt = "";
                     int nInPayment = 0;
                     // One receipt can be listed as locked and also counted as in payment.
-                    foreach (var r in noBetayParkedReciepts)
+                    foreach (var r in openReciepts)
                     {
                         if (r.Locked == true)
                         {
@@ -226,7 +226,7 @@ namespace PayAtTableService.Classes
                     {
                         sTxt += string.Format("\n*** Warning {0} Parked Reciepts has payment in progress ", nInPayment);
                     }
-                    Handlers.LogHandler.LogStatus(string.Format("{0} Parked Reciepts In Process {1}", noBetayParkedReciepts.Count, sTxt));
+                    Handlers.LogHandler.LogStatus(string.Format("{0} Parked Reciepts In Process {1}", openReciepts.Count, sTxt));
                 }
 
 
@@ -264,7 +264,7 @@ namespace PayAtTableService.Classes
         private bool CheckLastBackupAndDeleteOldBackupFiles(string sPath)
         {
             var dNow = DateTime.Now;
-            var LastBackup = DateTime.MinValue;
+            var newestBackup = DateTime.MinValue;
             Handlers.LogHandler.StartLogSection(string.Format("Check Backupfiles {0} ", dNow.ToString("yyMMdd HH:mm")));
             var sTxt = sPath;
             try
@@ -290,9 +290,9 @@ namespace PayAtTableService.Classes
                     // Directory.GetLastWriteTime also works on a file path. It gives the file's
                     // last write time.
                     var date = Directory.GetLastWriteTime(f);
-                    if (date > LastBackup)
+                    if (date > newestBackup)
                     {
-                        LastBackup = date;
+                        newestBackup = date;
                     }
 
                     var DaysAge = (DateTime.Now - date).TotalDays;
@@ -335,13 +335,13 @@ namespace PayAtTableService.Classes
 
             // With no usable backup file found, the last backup is set to 25 hours ago. The
             // difference is then over 24 hours, so a backup is due.
-            if (LastBackup == DateTime.MinValue)
+            if (newestBackup == DateTime.MinValue)
             {
-                LastBackup = dNow.AddHours(-25);
+                newestBackup = dNow.AddHours(-25);
             }
 
-            var Diff = dNow.Subtract(LastBackup);
-            sTxt += string.Format("\n LastBackup {0} - {1} Hours ", LastBackup.ToString("yyMMdd HH:mm"), Diff.TotalHours.ToString("####."));
+            var Diff = dNow.Subtract(newestBackup);
+            sTxt += string.Format("\n LastBackup {0} - {1} Hours ", newestBackup.ToString("yyMMdd HH:mm"), Diff.TotalHours.ToString("####."));
 
             Handlers.LogHandler.LogStatus(sTxt);
             Handlers.LogHandler.EndLogSection("");
