@@ -238,7 +238,7 @@ namespace PayAtTableService.Classes.TcpServer
 
             if (bytesRead < 24)
             {
-                string errorText = PayAtTableStrings.Error_MessageFrameToSmall + " " + bytesRead.ToString(); ;
+                string errorText = PayAtTableStrings.Error_MessageFrameToSmall + " " + bytesRead.ToString();
                 SendErrorResponse(networkStream, errorText);
                 return null;
             }
@@ -447,7 +447,7 @@ namespace PayAtTableService.Classes.TcpServer
 
                     requestMessage.Connection = (int)MessageFrame.EConnectionDirection.CONNECTION_CLOSE;
                     requestMessage.IsRequestPacket = false;
-                    Message responseMessageNotOk = new Message
+                    Message responseMessageOk = new Message
                     {
                         Direction = "Response",
                         ID = requestMessage.Message.ID,
@@ -459,8 +459,8 @@ namespace PayAtTableService.Classes.TcpServer
                         }
                     };
 
-                    requestMessage.DataString = Handlers.SerializationHandler.SerializeToXmlString(responseMessageNotOk);
-                    requestMessage.Message = responseMessageNotOk;
+                    requestMessage.DataString = Handlers.SerializationHandler.SerializeToXmlString(responseMessageOk);
+                    requestMessage.Message = responseMessageOk;
                     SendResponseMessage(networkStream, requestMessage);
                     return;
 
@@ -1159,7 +1159,7 @@ namespace PayAtTableService.Classes.TcpServer
 			
                 ActNota.RecieptNumber = Sale.RecieptNumber;
                 ActNota.ControlUnit = Sale.RecieptInfo.ControlUnitId;
-                ActNota.ControlCode = Sale.ControlCode;;
+                ActNota.ControlCode = Sale.ControlCode;
                 ActNota.RecieptCode = Sale.RecieptCode;
 			
 			    ActNota.Locked = false;
@@ -1711,8 +1711,8 @@ namespace PayAtTableService.Classes.TcpServer
 
             AddRecieptRow(datanode, BuildSummaryText(cRowSizeNormal, PayAtTableStrings.Reciept_TotalToPay, ActNota.FullSum.ToString(cValueFormat)+"kr"));
 
-			decimal LevtToPayBefore = ActNota.TotLeftToPay+ActNota.LastPayment;
-            AddRecieptRow(datanode, BuildSummaryText(cRowSizeNormal, PayAtTableStrings.Reciept_ToPay, LevtToPayBefore.ToString(cValueFormat)+"kr"));
+			decimal LeftToPayBefore = ActNota.TotLeftToPay+ActNota.LastPayment;
+            AddRecieptRow(datanode, BuildSummaryText(cRowSizeNormal, PayAtTableStrings.Reciept_ToPay, LeftToPayBefore.ToString(cValueFormat)+"kr"));
             AddRecieptRow(datanode, BuildSummaryText(cRowSizeNormal, PayAtTableStrings.Reciept_PaidAmount, ActNota.LastPayment.ToString(cValueFormat)+"kr"));
 	
             if (ActNota.LastTransaction != null)
